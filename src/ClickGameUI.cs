@@ -138,8 +138,8 @@ namespace MyProject.UI
             // the game is about to clear.
             if (currentAffection < maxAffection)
             {
-                CheckCgChange();
                 AnimateCgOnClick();
+                CheckCgChange();
             }
 
             if (currentAffection >= maxAffection)
@@ -192,8 +192,8 @@ namespace MyProject.UI
                 cgImage.sprite = targetSprite;
                 cgImage.transform.DOKill(true);
                 cgImage.transform.localScale = Vector3.one;
-                // This larger fixed punch marks the stage change; AnimateCgOnClick, which runs
-                // right after, kills it and swaps in the smaller tap punch.
+                // This larger fixed punch marks the stage change; it replaces the smaller tap
+                // punch that AnimateCgOnClick started just before.
                 cgImage.transform.DOPunchScale(Vector3.one * 0.05f, 0.3f, 5, 1f);
             }
         }
