@@ -12,8 +12,9 @@ namespace DG.Tweening
     public class Tween
     {
         internal object target;
-        internal float duration, elapsed;
-        internal Func<Action<float>> begin;
+        readonly float duration;
+        float elapsed;
+        readonly Func<Action<float>> begin;
         Action<float> apply;
         Ease ease;
         int loops = 1;

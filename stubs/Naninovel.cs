@@ -1,6 +1,5 @@
 // Stand-in for the Naninovel engine (Naninovel, Naninovel.UI): the services, custom UI base,
 // game state map and async helpers that the UIs call, with one plain script player and audio manager.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Encodings.Web;
