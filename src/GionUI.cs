@@ -113,7 +113,11 @@ namespace MyProject.UI
                         DOTween.Kill(gion);
                         gion.transform.DOKill();
                         var tmp = gion.GetComponent<TextMeshProUGUI>();
-                        if (tmp != null) tmp.DOKill();
+                        if (tmp != null)
+                        {
+                            tmp.DOKill();
+                            Destroy(tmp.fontMaterial);
+                        }
                         var img = gion.GetComponent<Image>();
                         if (img != null) img.DOKill();
                         Destroy(gion);
@@ -197,7 +201,7 @@ namespace MyProject.UI
                     
                     tmp.fontStyle = FontStyles.Bold;
                     // Each text piece gets its own material copy, so changing the outline does not
-                    // affect the shared font material or other pieces.
+                    // affect the shared font material or other pieces; the copy goes with the piece.
                     tmp.fontMaterial = new Material(tmp.fontSharedMaterial);
                     tmp.fontMaterial.EnableKeyword("OUTLINE_ON");
                     tmp.fontMaterial.SetFloat("_OutlineWidth", outlineWidth);
@@ -285,13 +289,15 @@ namespace MyProject.UI
             seq.OnComplete(() => 
             {
                 activeGions.Remove(gion.gameObject);
+                var tmp = gion.GetComponent<TextMeshProUGUI>();
+                if (tmp != null) Destroy(tmp.fontMaterial);
                 Destroy(gion.gameObject);
             });
         }
 
         /// <summary>
-        /// Tweens are killed here but objects are not destroyed, since they are children and go
-        /// down with this object.
+        /// Tweens are killed and material copies destroyed here, but objects are not destroyed,
+        /// since they are children and go down with this object.
         /// </summary>
         protected override void OnDestroy()
         {
@@ -304,7 +310,11 @@ namespace MyProject.UI
                     DOTween.Kill(gion);
                     gion.transform.DOKill();
                     var tmp = gion.GetComponent<TextMeshProUGUI>();
-                    if (tmp != null) tmp.DOKill();
+                    if (tmp != null)
+                    {
+                        tmp.DOKill();
+                        Destroy(tmp.fontMaterial);
+                    }
                     var img = gion.GetComponent<Image>();
                     if (img != null) img.DOKill();
                 }

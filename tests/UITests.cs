@@ -143,6 +143,7 @@ public class UITests
         Assert.Equal(2, Pieces(s).Length);
         Program.Wait(0.7f);
         Assert.True(first == null);
+        Assert.True(text.fontMaterial == null);
 
         s.Gion.StopGion();
         Assert.False(s.Gion.Visible);
@@ -213,8 +214,10 @@ public class UITests
         var idle = CustomUI.SaveGame();
         s.Gion.StartGion("DON", Red, Blue, 0.5f);
         var piece = Pieces(s).Single();
+        var material = piece.GetComponent<TextMeshProUGUI>().fontMaterial;
         CustomUI.LoadGame(idle);
         Assert.True(piece == null);
+        Assert.True(material == null);
         Assert.False(s.Gion.Visible);
     }
 
