@@ -53,9 +53,9 @@ namespace MyProject.UI
             }
             finally
             {
-                // The finally block always leaves the image fully transparent, even when the flash
-                // was cancelled midway.
-                if (flashImage != null)
+                // While this flash's own tween still runs (cancelled or asked to complete), leave the
+                // image fully transparent; a newer flash that took the image over is left alone.
+                if (flashImage != null && tween.IsActive())
                 {
                     flashImage.DOKill();
                     flashImage.color = new Color(flashColor.r, flashColor.g, flashColor.b, 0);

@@ -235,6 +235,14 @@ public class UITests
         Assert.True(peak > 0.95f);
         Assert.True(flash.IsCompleted);
         Assert.Equal(new Color(1, 0, 0, 0), s.FlashImage.color);
+
+        // A second flash started midway through a first takes the image over and reaches its colour.
+        s.Flash.FlashAsync(Red, 1f);
+        Program.Wait(0.2f);
+        s.Flash.FlashAsync(Blue, 0.6f);
+        Program.Wait(0.3f);
+        Assert.Equal(Blue.b, s.FlashImage.color.b);
+        Assert.True(s.FlashImage.color.a > 0.95f);
     }
 
     [Fact]
